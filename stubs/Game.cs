@@ -156,8 +156,7 @@ public class Player : Humanoid
     public void OnDeath()
     {
         PlayerProfile.PlayerStats ps = Game.instance.GetPlayerProfile().m_playerStats[0];
-        float d; ps.m_stats.TryGetValue(PlayerStatType.Deaths, out d);
-        ps.m_stats[PlayerStatType.Deaths] = d + 1f;
+        ps.m_stats[PlayerStatType.Deaths] += 1f;
     }
 
     // The character takes input unless a screen that takes the keyboard is up.
@@ -188,10 +187,13 @@ public class PlayerProfile
 {
     public PlayerStats[] m_playerStats = { new PlayerStats() };
 
+    // A new profile holds every statistic, at zero.
     public class PlayerStats
     {
         public Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
         public Dictionary<string, float>[] m_enemyStats = { new Dictionary<string, float>() };
+
+        public PlayerStats() { foreach (PlayerStatType t in Enum.GetValues(typeof(PlayerStatType))) m_stats[t] = 0f; }
     }
 }
 

@@ -69,9 +69,12 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
-            // Unity calls Awake as soon as the component is added.
-            var awake = type.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (awake != null && awake.GetParameters().Length == 0) awake.Invoke(c, null);
+            // Unity calls Awake, its own or the nearest base class's, as soon as the component is added.
+            for (Type t = type; t != null; t = t.BaseType)
+            {
+                var awake = t.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                if (awake != null) { awake.Invoke(c, null); break; }
+            }
             return c;
         }
 
