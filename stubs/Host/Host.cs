@@ -234,12 +234,13 @@ public sealed class Host
     }
 
     // The shown graphics under t, in the order they are drawn.
-    static void Graphics(Transform t, List<Graphic> into)
+    static List<Graphic> Graphics(Transform t, List<Graphic> into)
     {
-        if (!t.gameObject.activeSelf) return;
+        if (!t.gameObject.activeSelf) return into;
         Graphic g = t.gameObject.GetComponent<Graphic>();
         if (g != null && g.enabled) into.Add(g);
         foreach (Transform ch in t) Graphics(ch, into);
+        return into;
     }
 
     // The raycast targets, topmost first.
@@ -248,8 +249,7 @@ public sealed class Host
         var list = new List<KeyValuePair<Graphic, Rect>>();
         foreach (Canvas c in Canvases())
         {
-            var gs = new List<Graphic>();
-            Graphics(c.transform, gs);
+            List<Graphic> gs = Graphics(c.transform, new List<Graphic>());
             gs.Reverse();
             foreach (Graphic g in gs) if (g.raycastTarget) list.Add(new KeyValuePair<Graphic, Rect>(g, ScreenRect((RectTransform)g.transform)));
         }
@@ -275,9 +275,7 @@ public sealed class Host
         var sb = new StringBuilder();
         foreach (Canvas c in Canvases())
         {
-            var gs = new List<Graphic>();
-            Graphics(c.transform, gs);
-            var texts = gs.OfType<Text>().Where(t => t.text.Length > 0).Select(t => new { t, r = ScreenRect((RectTransform)t.transform) });
+            var texts = Graphics(c.transform, new List<Graphic>()).OfType<Text>().Where(t => t.text.Length > 0).Select(t => new { t, r = ScreenRect((RectTransform)t.transform) });
             foreach (var row in texts.GroupBy(x => Math.Round(x.r.y + x.r.height)).OrderByDescending(g => g.Key))
                 sb.AppendLine(string.Join("  |  ", row.OrderBy(x => x.r.x).Select(x => x.t.fontStyle == FontStyle.Bold && x.t.color.Equals(Gold) ? "*" + x.t.text + "*" : x.t.text)));
         }
@@ -289,9 +287,7 @@ public sealed class Host
     string Click(string what)
     {
         var targets = Targets();
-        var gs = new List<Graphic>();
-        foreach (Canvas c in Canvases()) Graphics(c.transform, gs);
-        var texts = gs.OfType<Text>().ToList();
+        var texts = Canvases().SelectMany(c => Graphics(c.transform, new List<Graphic>())).OfType<Text>().ToList();
         var spots = texts.Where(t => t.text == what).Concat(texts.Where(t => t.text.Contains(what))).Select(t => t.gameObject)
             .Concat(Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == what && g.activeInHierarchy));
         foreach (GameObject g in spots)
