@@ -84,7 +84,7 @@ public class ZNetPeer
         catch (Exception) { closed = true; }
         while (received.Count >= 4)
         {
-            int len = BitConverter.ToInt32(received.ToArray(), 0);
+            int len = BitConverter.ToInt32(received.GetRange(0, 4).ToArray(), 0);
             if (received.Count < 4 + len) break;
             frames.Add(new ZPackage(received.GetRange(4, len).ToArray()));
             received.RemoveRange(0, 4 + len);
