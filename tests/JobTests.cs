@@ -70,13 +70,15 @@ public class JobTests
             w.Advance(16f);
             foreach (string c in new[] { "drink", "eat", "pickup $item_stone 20 15", "pickup $item_wood 5", "pickup $item_dandelion 3", "block", "block parry", "dodge", "hit slash 20 fire 5" })
                 w.Run(ann, c);
+            w.Advance(1f);
+            w.Run(ann, "dodge");    // a second roll, once the first has ended
             string[] saved = w.Saved();
             Assert.Equal(1, World.Total(saved, "Ann", 1000));
             Assert.Equal(15, World.Total(saved, "Ann", 2010));
             Assert.Equal(5, World.Total(saved, "Ann", 2020));
             Assert.Equal(2, World.Total(saved, "Ann", Plugin.IdBlocks));
             Assert.Equal(1, World.Total(saved, "Ann", Plugin.IdParries));
-            Assert.Equal(1, World.Total(saved, "Ann", Plugin.IdRolls));
+            Assert.Equal(2, World.Total(saved, "Ann", Plugin.IdRolls));
             Assert.Equal(25, World.Total(saved, "Ann", Plugin.IdDmgAll));
             Assert.Equal(20, World.Total(saved, "Ann", Plugin.IdDmgPhys));
             Assert.Equal(5, World.Total(saved, "Ann", Plugin.IdDmgFire));

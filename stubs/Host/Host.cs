@@ -30,6 +30,7 @@ public sealed class Host
     readonly Console console;
     readonly InventoryGui inventory;
     Player player;
+    float lastFrame;   // the clock at the last frame, for the frame's time step
 
     public static Host Server(string root, int port) { return new Host(root, port, null); }
     public static Host Client(string name, string root, int port) { return new Host(root, port, name); }
@@ -89,10 +90,14 @@ public sealed class Host
         InventoryGui.instance = inventory;
     }
 
-    // One frame: Update on everything that has one, then the input of the frame is spent.
+    // One frame: the local player's dodge with the frame's time step, as the game runs it every
+    // frame, Update on everything that has one, then the input of the frame is spent.
     public void Frame()
     {
         Enter();
+        float dt = Time.realtimeSinceStartup - lastFrame;
+        lastFrame = Time.realtimeSinceStartup;
+        if (player != null) player.UpdateDodge(dt);
         foreach (MonoBehaviour b in updated)
         {
             MethodInfo update = b.GetType().GetMethod("Update", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
@@ -136,7 +141,7 @@ public sealed class Host
                 player.BlockAttack(new HitData { m_attacker = attacker.GetZDOID(), m_hitType = HitData.HitType.EnemyHit }, attacker);
                 player.m_blockTimer = -1f;
                 break;
-            case "dodge": player.Dodge(); player.UpdateDodge(0.02f); break;
+            case "dodge": player.Dodge(); break;
             case "hit":
                 var hit = new HitData { m_attacker = player.GetZDOID(), m_hitType = HitData.HitType.PlayerHit };
                 object dmg = hit.m_damage;
