@@ -22,17 +22,19 @@ public class WindowTests
         using (var w = new World())
         {
             Host ann = w.Join("Ann");
+            w.Advance(16f);     // past the first report, so the next one carries the rolls
             w.Run(ann, "key F7");
             Assert.StartsWith("*Crew stats*", w.Screen(ann));
             ann.Enter();
             Assert.True(InventoryGui.IsVisible());
-            Assert.False(Player.m_localPlayer.TakeInput());
-            Assert.False(new GameObject("Controller").AddComponent<PlayerController>().TakeInput(true));
+            w.Run(ann, "dodge");    // the character takes no keys while the window shows
             w.Run(ann, "key F7");
             Assert.Equal(Closed, w.Screen(ann));
             ann.Enter();
             Assert.False(InventoryGui.IsVisible());
-            Assert.True(Player.m_localPlayer.TakeInput());
+            w.Advance(1f);
+            w.Run(ann, "dodge");
+            Assert.Equal(1, World.Total(w.Saved(), "Ann", Plugin.IdRolls));
 
             w.Run(ann, "console crew");
             Assert.StartsWith("*Crew stats*", w.Screen(ann));

@@ -30,6 +30,7 @@ public sealed class Host
     readonly Console console;
     readonly InventoryGui inventory;
     Player player;
+    readonly PlayerController controller;
     float lastFrame;   // the clock at the last frame, for the frame's time step
 
     public static Host Server(string root, int port) { return new Host(root, port, null); }
@@ -63,6 +64,7 @@ public sealed class Host
         player = new GameObject(name).AddComponent<Player>();
         player.m_playerName = name;
         Player.m_localPlayer = player;
+        controller = player.gameObject.AddComponent<PlayerController>();
         var gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
         var inv = new GameObject("Inventory_screen", typeof(RectTransform));
         inv.transform.SetParent(gui.transform, false);
@@ -141,7 +143,8 @@ public sealed class Host
                 player.BlockAttack(new HitData { m_attacker = attacker.GetZDOID(), m_hitType = HitData.HitType.EnemyHit }, attacker);
                 player.m_blockTimer = -1f;
                 break;
-            case "dodge": player.Dodge(); break;
+            // The key queues a dodge only while both the controller and the character take input.
+            case "dodge": if (controller.TakeInput(false) && player.TakeInput()) player.Dodge(); break;
             case "hit":
                 var hit = new HitData { m_attacker = player.GetZDOID(), m_hitType = HitData.HitType.PlayerHit };
                 object dmg = hit.m_damage;
