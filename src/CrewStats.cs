@@ -357,7 +357,7 @@ namespace CrewStats
             foreach (var e in names) sb.Append("N\t").Append(e.Key).Append('\t').Append(Clean(e.Value)).Append('\n');
             // Newest first in the file matches the lists themselves.
             foreach (var rec in deaths) sb.Append("X\t").Append(rec.ticks).Append('\t').Append(Clean(rec.player)).Append('\t').Append(Clean(rec.killer)).Append('\t').Append(rec.biome).Append('\n');
-            foreach (var rec in bosses) sb.Append("B\t").Append(rec.ticks).Append('\t').Append(Clean(rec.boss)).Append('\t').Append(Clean(String.Join(",", rec.players.ToArray()))).Append('\n');
+            foreach (var rec in bosses) sb.Append("B\t").Append(rec.ticks).Append('\t').Append(Clean(rec.boss)).Append('\t').Append(String.Join(",", rec.players.ConvertAll(Clean).ToArray())).Append('\n');
             // The full text goes to a side file first and is then copied over the target. If
             // writing the text throws, the target is left untouched.
             string tmp = path + ".tmp";

@@ -160,6 +160,7 @@ public class StoreTests
         s.AddDeath("Ann", "Fall", 1, T0.AddMinutes(1));
         s.AddBoss("$enemy_eikthyr", "Ann", T0);
         s.AddBoss("$enemy_eikthyr", "Bo", T0);
+        s.AddBoss("$enemy_eikthyr", "Bartholomew Longbeard of the Northern Reach", T0);
         s.Save(path, T0);
         File.AppendAllText(path, "T\tAnn\tx\t1\nD\tAnn\nX\t1\tAnn\n");
 
@@ -175,7 +176,7 @@ public class StoreTests
         Assert.Equal(5, b.bestLife);
         Assert.Equal(s.names, l.names);
         Assert.Equal(new[] { "Fall", "$enemy_troll" }, l.deaths.ConvertAll(x => x.killer));
-        Assert.Equal(new[] { "Ann", "Bo" }, l.bosses[0].players);
+        Assert.Equal(new[] { "Ann", "Bo", "Bartholomew Longbeard of the Northern Reach" }, l.bosses[0].players);
         Assert.Single(l.players);
         File.Delete(path);
     }
