@@ -364,9 +364,10 @@ namespace CrewStats {
             // The store receives the kill and death stat ids so that it can use them without the
             // catalog.
             store.KillsId = idKills; store.DeathsId = idDeaths;
-            // A missing or unreadable data file is ignored, and the server then starts with an
-            // empty store.
-            try { Directory.CreateDirectory(dataDir); store.Load(Path.Combine(dataDir, "stats.tsv")); } catch (Exception) { }
+            // A missing data file starts an empty store. One that cannot be read is kept as it
+            // is: the server never saves over it this session.
+            try { Directory.CreateDirectory(dataDir); store.Load(Path.Combine(dataDir, "stats.tsv")); }
+            catch (Exception e) { saveAt = float.MaxValue; Logger.LogWarning("CrewStats could not load its data, so it will not save this session: " + e.Message); }
             var harmony = new Harmony("alrolin.crewstats");
             // Each patch class is applied on its own, so one failing patch only logs a warning and
             // the rest still load.

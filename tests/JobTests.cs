@@ -206,6 +206,12 @@ public class JobTests
             w.Join("Bo");
             Assert.True(World.Total(w.Saved(), "Ann", 1100) >= 50);
         }
+        // A file that cannot be read at the start is not saved over.
+        using (var w = new World("crewstats-data/stats.tsv", ("crewstats-data/stats.tsv", saved)))
+        {
+            w.Advance(61f);
+            Assert.Equal(saved, File.ReadAllText(w.ServerPath("crewstats-data/stats.tsv")));
+        }
     }
 
     [Fact]

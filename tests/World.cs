@@ -26,13 +26,17 @@ sealed class World : IDisposable
     float now = 1f;
 
     // files: paths under the server's root and their text, written before it starts.
-    public World(params (string path, string text)[] files)
+    public World(params (string path, string text)[] files) : this(null, files) { }
+
+    // locked: one of those files, which another program holds while the server starts.
+    public World(string locked, params (string path, string text)[] files)
     {
         foreach (var f in files) Write(f.path, f.text);
         Time.realtimeSinceStartup = now;
         Minimap.m_largeMapOpen = false;
         new Harmony("alrolin.crewstats").UnpatchAll("alrolin.crewstats");
-        Server = Host.Server(ServerPath(""), 0);
+        using (locked == null ? null : new FileStream(ServerPath(locked), FileMode.Open, FileAccess.Read, FileShare.None))
+            Server = Host.Server(ServerPath(""), 0);
         sides.Add(Server);
     }
 
