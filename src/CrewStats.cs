@@ -11,11 +11,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace CrewStats
 {
@@ -105,6 +100,7 @@ namespace CrewStats
         public const int KeepDays = 60;                 // daily buckets older than this are dropped on save
         public const int MaxNames = 600;                 // growth guard for the id->name cache
         public const int MaxDeaths = 40;
+        public const int MaxKillers = 60;               // distinct killer names tallied per player
         public const int MaxBosses = 30;               // past this, the oldest record is dropped
         public const int CreatureBase = 1 << 29;
 
@@ -198,7 +194,7 @@ namespace CrewStats
             deltas = new Dictionary<int, double>();
 
             // A login after a long absence: what changed meanwhile is kept apart as offline progress.
-            bool away = login && d.hasBase && now - prev >= Store.ContinueWindow;
+            bool away = login && d.hasBase && now - prev >= ContinueWindow;
 
             // Exactly one of the three branches runs: baseline, absence, or normal accrual.
             if (!d.hasBase)
@@ -269,9 +265,9 @@ namespace CrewStats
             // players.
             if (rec.killer.Length > 0 && players.TryGetValue(rec.player, out d))
             {
-                // A new killer name is added only while fewer than KeepDays names are held; names
+                // A new killer name is added only while fewer than MaxKillers names are held; names
                 // already present keep counting.
-                if (d.killers.Count < KeepDays || d.killers.ContainsKey(rec.killer))
+                if (d.killers.Count < MaxKillers || d.killers.ContainsKey(rec.killer))
                 {
                     int c; d.killers.TryGetValue(rec.killer, out c); d.killers[rec.killer] = c + 1;
                 }
@@ -344,7 +340,7 @@ namespace CrewStats
                 // invariant culture and the round-trip format, so Load parses back the same value.
                 sb.Append("P\t").Append(pn).Append('\t').Append(d.lastSeen.Ticks).Append('\t').Append(d.hasBase ? 1 : 0)
                   .Append('\t').Append(d.lifeKills.ToString("R", Inv)).Append('\t').Append(d.bestLife.ToString("R", Inv)).Append('\n');
-                foreach (var e in d.last) sb.Append("L\t").Append(pn).Append('\t').Append(e.Key).Append('\t').Append(((float)e.Value).ToString("R", Inv)).Append('\n');
+                foreach (var e in d.last) sb.Append("L\t").Append(pn).Append('\t').Append(e.Key).Append('\t').Append(e.Value.ToString("R", Inv)).Append('\n');
                 foreach (var e in d.total) sb.Append("T\t").Append(pn).Append('\t').Append(e.Key).Append('\t').Append(e.Value.ToString("R", Inv)).Append('\n');
                 foreach (var e in d.offline) sb.Append("O\t").Append(pn).Append('\t').Append(e.Key).Append('\t').Append(e.Value.ToString("R", Inv)).Append('\n');
                 foreach (var e in d.killers) sb.Append("K\t").Append(pn).Append('\t').Append(Clean(e.Key)).Append('\t').Append(e.Value).Append('\n');
@@ -373,8 +369,8 @@ namespace CrewStats
         public void Load(string path)
         {
             if (!File.Exists(path)) return;
-            var loaded = new List<DeathRec>();
-            var loaded2 = new List<BossRec>();
+            var loadedDeaths = new List<DeathRec>();
+            var loadedBosses = new List<BossRec>();
             foreach (var line in File.ReadAllLines(path))
             {
                 var f = line.Split('\t');
@@ -387,12 +383,12 @@ namespace CrewStats
                         case "N": names[int.Parse(f[1], Inv)] = f[2]; break;
                         case "X":
                             if (f.Length < 5) break;
-                            loaded.Add(new DeathRec { ticks = long.Parse(f[1], Inv), player = f[2], killer = f[3], biome = int.Parse(f[4], Inv) });
+                            loadedDeaths.Add(new DeathRec { ticks = long.Parse(f[1], Inv), player = f[2], killer = f[3], biome = int.Parse(f[4], Inv) });
                             break;
                         case "B":
                             var brec = new BossRec { ticks = long.Parse(f[1], Inv), boss = f[2] };
                             if (f.Length >= 4) foreach (var pn in f[3].Split(',')) if (pn.Length > 0) brec.players.Add(pn);
-                            loaded2.Add(brec);
+                            loadedBosses.Add(brec);
                             break;
                         default:
                             // Every other row starts with the player name, which Get creates if
@@ -420,9 +416,9 @@ namespace CrewStats
             // The lists are replaced only after all rows are read, in file order, which keeps
             // newest first.
             deaths.Clear();
-            deaths.AddRange(loaded);
+            deaths.AddRange(loadedDeaths);
             bosses.Clear();
-            bosses.AddRange(loaded2);
+            bosses.AddRange(loadedBosses);
         }
 
         // Drops control characters and caps the length so a value cannot break the tab-separated file.
