@@ -47,7 +47,7 @@ namespace CrewStats
                 if (shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable && shared.m_food <= 0f && shared.m_foodStamina <= 0f
                     && shared.m_foodEitr <= 0f && shared.m_consumeStatusEffect != null)
                 {
-                    Plugin.AddPend(1000, 1f);
+                    Plugin.AddPend(Plugin.PotionId, 1f);
                 }
             }
             catch (Exception) { }
@@ -211,8 +211,8 @@ namespace CrewStats
                 if (!__result || __instance == null || __instance != Player.m_localPlayer) return;
                 // Every successful block by the local player counts once, and a parry counts in
                 // addition.
-                Plugin.AddPend(3001, 1f);
-                if (__state) Plugin.AddPend(3002, 1f);
+                Plugin.AddPend(Plugin.IdBlocks, 1f);
+                if (__state) Plugin.AddPend(Plugin.IdParries, 1f);
             }
             catch (Exception) { }
         }
@@ -244,7 +244,7 @@ namespace CrewStats
             try
             {
                 // Counts one dodge when invincibility switched on during this call.
-                if (__state && (bool)invincible.GetValue(__instance)) Plugin.AddPend(3003, 1f);
+                if (__state && (bool)invincible.GetValue(__instance)) Plugin.AddPend(Plugin.IdRolls, 1f);
             }
             catch (Exception) { }
         }
@@ -266,15 +266,16 @@ namespace CrewStats
                 float physical = dmg.m_blunt + dmg.m_slash + dmg.m_pierce;
                 float sum = physical + dmg.m_damage + dmg.m_fire + dmg.m_frost + dmg.m_lightning + dmg.m_poison + dmg.m_spirit;
                 // A hit with no damage, or a sum above 100000, adds nothing at all, not even per
-                // type. Example: slash 20 and fire 5 add 25 to 3010, 20 to 3011 and 5 to 3012.
+                // type. Example: slash 20 and fire 5 add 25 to all damage, 20 to physical and 5 to
+                // fire.
                 if (sum <= 0f || sum > 100000f) return;
-                Plugin.AddPend(3010, sum);
-                if (physical > 0f) Plugin.AddPend(3011, physical);
-                if (dmg.m_fire > 0f) Plugin.AddPend(3012, dmg.m_fire);
-                if (dmg.m_frost > 0f) Plugin.AddPend(3013, dmg.m_frost);
-                if (dmg.m_lightning > 0f) Plugin.AddPend(3014, dmg.m_lightning);
-                if (dmg.m_poison > 0f) Plugin.AddPend(3015, dmg.m_poison);
-                if (dmg.m_spirit > 0f) Plugin.AddPend(3016, dmg.m_spirit);
+                Plugin.AddPend(Plugin.IdDmgAll, sum);
+                if (physical > 0f) Plugin.AddPend(Plugin.IdDmgPhys, physical);
+                if (dmg.m_fire > 0f) Plugin.AddPend(Plugin.IdDmgFire, dmg.m_fire);
+                if (dmg.m_frost > 0f) Plugin.AddPend(Plugin.IdDmgFrost, dmg.m_frost);
+                if (dmg.m_lightning > 0f) Plugin.AddPend(Plugin.IdDmgLightning, dmg.m_lightning);
+                if (dmg.m_poison > 0f) Plugin.AddPend(Plugin.IdDmgPoison, dmg.m_poison);
+                if (dmg.m_spirit > 0f) Plugin.AddPend(Plugin.IdDmgSpirit, dmg.m_spirit);
             }
             catch (Exception) { }
         }

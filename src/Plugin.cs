@@ -51,7 +51,7 @@ namespace CrewStats {
         const string RpcDeath = "crew_death"; // client -> server: where and by what you died
 
         // statistics counted by this mod itself
-        const int PotionId = 1000;
+        internal const int PotionId = 1000;
         /// <summary>
         /// Only the server counts online time, in ServerTick. ClientCustom rejects 1100, so a
         /// client report can never raise this value.
