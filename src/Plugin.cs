@@ -162,10 +162,6 @@ namespace CrewStats {
         float reqAt;
         bool needRender;
 
-        /// <summary>
-        /// The scrollbar thumb formula in Render also uses 15 as a literal, so the two must stay
-        /// equal.
-        /// </summary>
         const int MaxRows = 15;   // lines that fit without scrolling
         /// <summary>
         /// The search field and the drag handle are created once and kept. Render's sweep of panel
@@ -991,7 +987,7 @@ namespace CrewStats {
             // Each Res row becomes a custom row on the "Ore & more" tab and fills the token maps
             // that ResId and LabelOf use.
             for (int rs = 0; rs < Res.GetLength(0); rs++) {
-                int resId = int.Parse(Res[rs,0], System.Globalization.CultureInfo.InvariantCulture);
+                int resId = int.Parse(Res[rs,0], Inv);
                 Custom(t, resId, Res[rs,2], "n");
                 resByToken[Res[rs,1]] = resId;
                 resTokenById[resId] = Res[rs,1];
@@ -1697,7 +1693,7 @@ namespace CrewStats {
                 if (shownRows.Count > MaxRows) {
                     // The track of 360 is 15 rows of 24. With 24 rows the thumb is 360 × 15 / 24 =
                     // 225 high, and at the last scroll of 9 its top is at 135.
-                    float trackH = 360f, thumbH = Mathf.Max(24f, trackH * 15f / shownRows.Count);
+                    float trackH = 360f, thumbH = Mathf.Max(24f, trackH * MaxRows / shownRows.Count);
                     float thumbTop = (trackH - thumbH) * (maxScrollRows > 0 ? (float)scroll / maxScrollRows : 0f);
                     SetRect((RectTransform)AddImage(panel, "Track", null, new Color(0f, 0f, 0f, 0.35f), false, true).transform, w - 14f, -96f, 6f, trackH);
                     SetRect((RectTransform)AddImage(panel, "Thumb", null, new Color(1f, 0.8f, 0.35f, 0.85f), false, true).transform, w - 14f, -(96f + thumbTop), 6f, thumbH);
