@@ -454,12 +454,12 @@ namespace CrewStats {
             if (now - onlineAt >= 10f) {
                 float sec = Mathf.Min(now - onlineAt, 30f);
                 onlineAt = now;
-                var now2 = DateTime.Now;
+                var date = DateTime.Now;
                 // Every connected peer with a non-empty cleaned name gets the same seconds. Ticks
                 // at 0 and 10.02 credit 10.02 seconds each.
                 foreach (ZNetPeer p in ZNet.instance.GetPeers()) {
                     string name = Clean(p.m_playerName, 48);
-                    if (name.Length > 0) store.AddCustom(name, TimeOnlineId, sec, now2);
+                    if (name.Length > 0) store.AddCustom(name, TimeOnlineId, sec, date);
                 }
                 dirty = true;
             }
@@ -494,14 +494,14 @@ namespace CrewStats {
                 int n = pkg.ReadInt();
                 // An out-of-range count rejects the whole message before anything is stored.
                 if (n < 0 || n > 400) return;
-                var pend1 = new Dictionary<int, float>();
+                var abs = new Dictionary<int, float>();
                 for (int i = 0; i < n; i++) {
                     int id = pkg.ReadInt(); float v = Fin(pkg.ReadSingle());
                     // Ids that are not known game stats are still read so that the stream stays
                     // aligned, but they are dropped.
-                    if (id < PotionId && byId.ContainsKey(id)) pend1[id] = v;
+                    if (id < PotionId && byId.ContainsKey(id)) abs[id] = v;
                 }
-                var pendCre = new Dictionary<int, float>();
+                var adds = new Dictionary<int, float>();
                 int m = pkg.ReadInt();
                 // The client sends at most 50 pending values, so 60 leaves room to spare.
                 if (m < 0 || m > 60) return;
@@ -509,7 +509,7 @@ namespace CrewStats {
                     int id = pkg.ReadInt(); float v = Fin(pkg.ReadSingle());
                     // Only ClientCustom ids pass, which keeps server-only counters such as online
                     // time out of client hands.
-                    if (ClientCustom(id)) pendCre[id] = v;
+                    if (ClientCustom(id)) adds[id] = v;
                 }
                 if (ver >= 2) {
                     int c = pkg.ReadInt();
@@ -523,7 +523,7 @@ namespace CrewStats {
                         if (name.Length < 8 || !name.StartsWith("$enemy_", StringComparison.Ordinal)) continue;
                         int cid = Store.CreatureId(name);
                         store.NoteName(cid, name);
-                        if (store.names.ContainsKey(cid)) pend1[cid] = v;
+                        if (store.names.ContainsKey(cid)) abs[cid] = v;
                     }
                 }
                 // At most 64 distinct players are stored. A new name beyond that is ignored, while
@@ -533,7 +533,7 @@ namespace CrewStats {
                 Dictionary<int, double> growth;
                 // credited is logged only on a login report, as progress made outside this server.
                 // growth is scanned for boss creatures just below.
-                Dictionary<int, double> credited = store.Report(p, pend1, pendCre, login, now, out growth);
+                Dictionary<int, double> credited = store.Report(p, abs, adds, login, now, out growth);
                 dirty = true;
                 foreach (KeyValuePair<int, double> g in growth)
                     if (Store.IsCreature(g.Key) && store.names.TryGetValue(g.Key, out var cn) && bossTokens.Contains(cn)) store.AddBoss(cn, p, now);
@@ -595,68 +595,67 @@ namespace CrewStats {
                 // After sorting by lastSeen, newest first, only the first ten rows stay. OnBoard
                 // rejects more than 12.
                 if (withBase.Count > 10) withBase.RemoveRange(10, withBase.Count - 10);
-                var shown = new List<KeyValuePair<string, PlayerData>>(withBase);
                 // The candidate ids are the game stats, then the mod's own counters, then every
                 // creature id the store has a name for.
                 var ids = new List<int>(allIds);
                 ids.AddRange(customIds);
                 ids.AddRange(store.names.Keys);
                 var usedMobs = new HashSet<int>();
-                var z = new ZPackage();
-                z.Write(withHistory ? (byte)3 : (byte)2);
-                z.Write(shown.Count);
-                foreach (KeyValuePair<string, PlayerData> row in shown) {
+                var reply = new ZPackage();
+                reply.Write(withHistory ? (byte)3 : (byte)2);
+                reply.Write(withBase.Count);
+                foreach (KeyValuePair<string, PlayerData> row in withBase) {
                     int nemesisCount;
                     string nemesis = store.Nemesis(row.Value, out nemesisCount);
-                    z.Write(row.Key);
-                    z.Write(online.Contains(row.Key));
-                    z.Write((float)row.Value.bestLife);
-                    z.Write(nemesis);
-                    z.Write(nemesisCount);
+                    reply.Write(row.Key);
+                    reply.Write(online.Contains(row.Key));
+                    reply.Write((float)row.Value.bestLife);
+                    reply.Write(nemesis);
+                    reply.Write(nemesisCount);
                     // numbers for the three leaderboard periods, only non-zero ids are sent
-                    var loadIds = new List<int>(); var vals = new List<float[]>();
+                    var sentIds = new List<int>(); var vals = new List<float[]>();
                     foreach (int id in ids) {
                         // The three values use the same period order as Periods: 0 today, 1 last 7
                         // days, 2 all time.
-                        float a = (float)store.Value(row.Value, id, 0, now);
-                        float w = (float)store.Value(row.Value, id, 1, now);
-                        float at = (float)store.Value(row.Value, id, 2, now);
+                        float today = (float)store.Value(row.Value, id, 0, now);
+                        float week = (float)store.Value(row.Value, id, 1, now);
+                        float all = (float)store.Value(row.Value, id, 2, now);
                         // An id that is zero in all three periods is not sent, which keeps the
                         // package small. The client reads a missing id as 0.
-                        if (a != 0f || w != 0f || at != 0f) {
-                            loadIds.Add(id); vals.Add(new[] { a, w, at });
+                        if (today != 0f || week != 0f || all != 0f) {
+                            sentIds.Add(id); vals.Add(new[] { today, week, all });
                             // Only creatures that at least one shown player has a value for get
                             // their names sent below.
                             if (Store.IsCreature(id)) usedMobs.Add(id);
                         }
                     }
-                    z.Write(loadIds.Count);
-                    for (int i = 0; i < loadIds.Count; i++) { z.Write(loadIds[i]); z.Write(vals[i][0]); z.Write(vals[i][1]); z.Write(vals[i][2]); }
+                    reply.Write(sentIds.Count);
+                    for (int i = 0; i < sentIds.Count; i++) { reply.Write(sentIds[i]); reply.Write(vals[i][0]); reply.Write(vals[i][1]); reply.Write(vals[i][2]); }
                 }
                 // names of creatures that appear in the tables (their table ids repeat for every player)
-                z.Write(usedMobs.Count);
+                reply.Write(usedMobs.Count);
                 // Each creature name goes once for the whole board, not once per player row.
-                foreach (int mid in usedMobs) { z.Write(mid); z.Write(store.names[mid]); }
+                foreach (int mid in usedMobs) { reply.Write(mid); reply.Write(store.names[mid]); }
                 // The first 12 death records in store order are sent. OnBoard accepts up to 20.
                 int nd = Math.Min(12, store.deaths.Count);
-                z.Write(nd);
+                reply.Write(nd);
                 for (int i = 0; i < nd; i++) {
                     DeathRec dr = store.deaths[i];
-                    z.Write(dr.ticks); z.Write(dr.player); z.Write(dr.killer); z.Write(dr.biome);
+                    reply.Write(dr.ticks); reply.Write(dr.player); reply.Write(dr.killer); reply.Write(dr.biome);
                 }
                 int nb = Math.Min(12, store.bosses.Count);
-                z.Write(nb);
+                reply.Write(nb);
                 for (int i = 0; i < nb; i++) {
                     BossRec b = store.bosses[i];
                     // The players of a boss kill go as one comma-joined string, which OnBoard cuts
                     // to 120 characters.
-                    z.Write(b.ticks); z.Write(b.boss); z.Write(string.Join(", ", b.players.ToArray()));
+                    reply.Write(b.ticks); reply.Write(b.boss); reply.Write(string.Join(", ", b.players.ToArray()));
                 }
                 // History comes last and only when it was requested, so the version byte at the
                 // front tells OnBoard whether to read it.
-                if (withHistory) WriteHistory(z);
+                if (withHistory) WriteHistory(reply);
                 // The reply is routed to the requesting peer only.
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, RpcBoard, z);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, RpcBoard, reply);
             } catch (Exception e) { Logger.LogWarning("CrewStats board: " + e.Message); }
         }
 
@@ -670,13 +669,13 @@ namespace CrewStats {
             o.Write(p.parries); o.Write(p.blocks); o.Write(p.dps); o.Write(p.maxHit); o.Write(Clean(p.weapon, 40));
         }
 
-        static HPlayer ReadHPlayer(ZPackage k)
+        static HPlayer ReadHPlayer(ZPackage pkg)
         {
             // Name and weapon are cleaned again on receipt, with the same limits the server uses
             // when writing.
-            return new HPlayer { name = Clean(k.ReadString(), 48), dealt = k.ReadSingle(), taken = k.ReadSingle(),
-                kills = k.ReadInt(), deaths = k.ReadInt(), parries = k.ReadInt(), blocks = k.ReadInt(),
-                dps = k.ReadSingle(), maxHit = k.ReadSingle(), weapon = Clean(k.ReadString(), 40) };
+            return new HPlayer { name = Clean(pkg.ReadString(), 48), dealt = pkg.ReadSingle(), taken = pkg.ReadSingle(),
+                kills = pkg.ReadInt(), deaths = pkg.ReadInt(), parries = pkg.ReadInt(), blocks = pkg.ReadInt(),
+                dps = pkg.ReadSingle(), maxHit = pkg.ReadSingle(), weapon = Clean(pkg.ReadString(), 40) };
         }
 
         // what DamageMeter has saved on the server, already reduced to short summaries so the
@@ -866,9 +865,9 @@ namespace CrewStats {
                     // leaves the old board on screen.
                     if (m < 0 || m > 600) return;
                     for (int j = 0; j < m; j++) {
-                        int id = p.ReadInt(); float a = p.ReadSingle(), w = p.ReadSingle(), at = p.ReadSingle();
+                        int id = p.ReadInt(); float today = p.ReadSingle(), week = p.ReadSingle(), all = p.ReadSingle();
                         // A duplicate id overwrites the earlier value of the same row.
-                        row.v[id] = new[] { a, w, at };
+                        row.v[id] = new[] { today, week, all };
                     }
                     fresh.Add(row);
                 }
