@@ -882,13 +882,10 @@ namespace CrewStats {
                 int nb = p.ReadInt();
                 if (nb < 0 || nb > 20) return;
                 var bosses = new List<BossLine>();
-                for (int i = 0; i < nb; i++) {
-                    BossLine b = new BossLine { ticks = p.ReadLong(), boss = Clean(p.ReadString(), 48), players = Clean(p.ReadString(), 120) };
-                    bosses.Add(b);
-                }
+                for (int i = 0; i < nb; i++) bosses.Add(new BossLine { ticks = p.ReadLong(), boss = Clean(p.ReadString(), 48), players = Clean(p.ReadString(), 120) });
                 // The history lists stay empty for a version 2 board, which clears any history
                 // shown before.
-                var fights = new List<CFight>(); var interest = new List<CTrip>(); var records = new List<CRec>();
+                var fights = new List<CFight>(); var trips = new List<CTrip>(); var records = new List<CRec>();
                 if (ver >= 3) {
                     int nf = p.ReadInt();
                     if (nf < 0 || nf > 30) return;
@@ -906,7 +903,7 @@ namespace CrewStats {
                             seconds = p.ReadInt(), kills = p.ReadInt(), dealt = p.ReadSingle(), mobs = Clean(p.ReadString(), 300), bosses = Clean(p.ReadString(), 100) };
                         int np = p.ReadInt(); if (np < 0 || np > 12) return;
                         for (int k = 0; k < np; k++) t.players.Add(ReadHPlayer(p));
-                        interest.Add(t);
+                        trips.Add(t);
                     }
                     int nr = p.ReadInt();
                     if (nr < 0 || nr > 40) return;
@@ -916,7 +913,7 @@ namespace CrewStats {
                 // a throw or an early return above keeps the previous board complete.
                 historyOk = ver >= 3;
                 cFights.Clear(); cFights.AddRange(fights);
-                cTrips.Clear(); cTrips.AddRange(interest);
+                cTrips.Clear(); cTrips.AddRange(trips);
                 cRecs.Clear(); cRecs.AddRange(records);
                 board.Clear(); board.AddRange(fresh);
                 cNames.Clear(); foreach (var kv in names) cNames[kv.Key] = kv.Value;
@@ -1172,7 +1169,6 @@ namespace CrewStats {
         {
             Sprite cached;
             if (sprites.TryGetValue(name, out cached) && cached != null) return cached;
-            cached = null;
             try {
                 foreach (Sprite sp in Resources.FindObjectsOfTypeAll<Sprite>())
                     if (sp != null && sp.name == name) { cached = sp; break; }
@@ -1344,8 +1340,7 @@ namespace CrewStats {
                 }
                 if (locInstance != null && locMethod != null) {
                     // Anything the localizer returns that is not a string counts as not found.
-                    object r = locMethod.Invoke(locInstance, new object[] { token });
-                    string s = r as string;
+                    string s = locMethod.Invoke(locInstance, new object[] { token }) as string;
                     // unknown tokens come back with a '$' in them - treat that as not found
                     if (!string.IsNullOrEmpty(s) && s != token && s.IndexOf('$') < 0) return s;
                 }
@@ -1681,12 +1676,12 @@ namespace CrewStats {
                     for (int v = 0; v < board.Count; v++) { float[] arr; if (board[v].v.TryGetValue(d.id, out arr) && arr[period] > best) best = arr[period]; }
                     for (int pi = 0; pi < board.Count; pi++) {
                         float[] arr; float val = board[pi].v.TryGetValue(d.id, out arr) ? arr[period] : 0f;
-                        float bx2 = 208f + pi * 96f;
+                        float colX = 208f + pi * 96f;
                         // The bar width is 88 times the share of the best value. For example, 30
                         // against a best of 120 gives a 22 wide bar.
-                        if (val > 0f && best > 0f) { Color bc = PlayerColor(board[pi].name); bc.a = 0.28f; SetRect((RectTransform)AddImage(panel, "Bar", null, bc, false, true).transform, bx2 + 2f, ry - 2f, 88f * Mathf.Clamp01(val / best), 20f); }
+                        if (val > 0f && best > 0f) { Color bc = PlayerColor(board[pi].name); bc.a = 0.28f; SetRect((RectTransform)AddImage(panel, "Bar", null, bc, false, true).transform, colX + 2f, ry - 2f, 88f * Mathf.Clamp01(val / best), 20f); }
                         bool top = val > 0f && val >= best;
-                        AddText(panel, Fmt(d, val), bx2, ry, 92f, 24f, 14, TextAnchor.MiddleRight, top ? FontStyle.Bold : FontStyle.Normal, top ? Gold : Parchment);
+                        AddText(panel, Fmt(d, val), colX, ry, 92f, 24f, 14, TextAnchor.MiddleRight, top ? FontStyle.Bold : FontStyle.Normal, top ? Gold : Parchment);
                     }
                 }
                 if (shownRows.Count > MaxRows) {
@@ -1813,31 +1808,31 @@ namespace CrewStats {
             for (int n = 0; n < shown; n++) {
                 // scroll counts whole entries on these pages.
                 int i = n + scroll;
-                string a, b, c2; string mobs = null; Color kind = Gold;
+                string when, title, sub; string mobs = null; Color titleCol = Gold;
                 List<HPlayer> pl;
                 if (boss) {
                     CFight f = cFights[i];
-                    a = TimeLabel(f.time);
-                    b = BossName(f.boss) + (f.stars > 0 ? "  " + new string('*', f.stars) : "");
+                    when = TimeLabel(f.time);
+                    title = BossName(f.boss) + (f.stars > 0 ? "  " + new string('*', f.stars) : "");
                     pl = f.players;
-                    c2 = (f.killed ? "killed in " : "not killed, ") + Clock(f.seconds) + "    dealt " + FmtN(f.dealt);
-                    if (!f.killed) kind = Dim;
+                    sub = (f.killed ? "killed in " : "not killed, ") + Clock(f.seconds) + "    dealt " + FmtN(f.dealt);
+                    if (!f.killed) titleCol = Dim;
                 } else {
                     CTrip t = cTrips[i];
-                    a = TimeLabel(t.time);
+                    when = TimeLabel(t.time);
                     pl = t.players;
                     mobs = t.mobs;
-                    b = t.kind == "E" ? "Expedition - " + t.title : "Fight in " + Humanize(t.title);
-                    kind = t.kind == "E" ? Gold : Parchment;
-                    c2 = Clock(t.seconds) + "    " + t.kills + " kills    dealt " + FmtN(t.dealt);
+                    title = t.kind == "E" ? "Expedition - " + t.title : "Fight in " + Humanize(t.title);
+                    titleCol = t.kind == "E" ? Gold : Parchment;
+                    sub = Clock(t.seconds) + "    " + t.kills + " kills    dealt " + FmtN(t.dealt);
                 }
                 SetRect((RectTransform)AddImage(panel, "Row", null, new Color(1f, 0.95f, 0.8f, (n % 2 == 0 ? 0.06f : 0.02f)), false, true).transform, 10f, y, w - 34f, 24f * lines + 2f);
                 int idx = i;
                 // idx copies the index for the click that opens the detail page.
                 AddClick(10f, y, w - 34f, 24f * lines, () => { detail = idx; needRender = true; });
-                AddText(panel, a, 18f, y, 110f, 24f, 13, TextAnchor.MiddleLeft, FontStyle.Normal, Dim);
-                AddText(panel, b, 130f, y, w * 0.5f, 24f, 15, TextAnchor.MiddleLeft, FontStyle.Bold, kind);
-                AddText(panel, c2, w - 380f, y, 350f, 24f, 13, TextAnchor.MiddleRight, FontStyle.Normal, Parchment);
+                AddText(panel, when, 18f, y, 110f, 24f, 13, TextAnchor.MiddleLeft, FontStyle.Normal, Dim);
+                AddText(panel, title, 130f, y, w * 0.5f, 24f, 15, TextAnchor.MiddleLeft, FontStyle.Bold, titleCol);
+                AddText(panel, sub, w - 380f, y, 350f, 24f, 13, TextAnchor.MiddleRight, FontStyle.Normal, Parchment);
                 // The total damage of all listed players gives each one's percentage share, and
                 // there is no share when the total is zero.
                 float total = 0f; foreach (HPlayer pp in pl) total += pp.dealt;
