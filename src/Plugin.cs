@@ -125,7 +125,7 @@ namespace CrewStats {
         bool historyOk;
 
         // board cache
-        readonly List<BP> board = new List<BP>();
+        readonly List<BoardPlayer> board = new List<BoardPlayer>();
         readonly Dictionary<int, string> cNames = new Dictionary<int, string>();
         readonly List<DeathLine> deathLines = new List<DeathLine>();
         readonly List<BossLine> bossLines = new List<BossLine>();
@@ -212,7 +212,7 @@ namespace CrewStats {
         class Tab { public string name; public string page = "rows"; public List<Def> defs = new List<Def>(); }
 
         // board data received from the server
-        class BP {
+        class BoardPlayer {
             public string name; public string nemesis; public bool online; public float bestLife; public int nemesisCount;
             public Dictionary<int, float[]> v = new Dictionary<int, float[]>();
         }
@@ -857,9 +857,9 @@ namespace CrewStats {
                 if (ver != 2 && ver != 3) return;
                 int n = p.ReadInt();
                 if (n < 0 || n > 12) return;
-                var fresh = new List<BP>();
+                var fresh = new List<BoardPlayer>();
                 for (int i = 0; i < n; i++) {
-                    var row = new BP { name = Clean(p.ReadString(), 48), online = p.ReadBool(), bestLife = p.ReadSingle(), nemesis = Clean(p.ReadString(), 48), nemesisCount = p.ReadInt() };
+                    var row = new BoardPlayer { name = Clean(p.ReadString(), 48), online = p.ReadBool(), bestLife = p.ReadSingle(), nemesis = Clean(p.ReadString(), 48), nemesisCount = p.ReadInt() };
                     int m = p.ReadInt();
                     // Each limit returns before the cache is touched, so an oversized package
                     // leaves the old board on screen.
@@ -1393,12 +1393,12 @@ namespace CrewStats {
         /// Reads the selected period. Id -1, from a stat this game lacks, and ids absent from the
         /// row both give 0.
         /// </summary>
-        float V(BP p, int id) { float[] a; return id >= 0 && p.v.TryGetValue(id, out a) ? a[period] : 0f; }
+        float V(BoardPlayer p, int id) { float[] a; return id >= 0 && p.v.TryGetValue(id, out a) ? a[period] : 0f; }
         /// <summary>
         /// Sums the selected period over several ids. For example, walking and running together
         /// make the explorer distance.
         /// </summary>
-        float VS(BP p, params int[] ids) { float s = 0f; foreach (int i in ids) s += V(p, i); return s; }
+        float VS(BoardPlayer p, params int[] ids) { float s = 0f; foreach (int i in ids) s += V(p, i); return s; }
         /// <summary>
         /// Collects the ids of all Res rows in one group (ore, stone, ice or wood) for the
         /// gathering awards.
@@ -1461,7 +1461,7 @@ namespace CrewStats {
             AwardRow best = new AwardRow(); float bestV = 0f;
             // The legendary row uses bestLife, which does not depend on the selected period. The
             // first player with the highest value wins, and ties are not marked.
-            foreach (BP pl in board) if (pl.bestLife > bestV) { bestV = pl.bestLife; best = new AwardRow { winner = pl.name, col = PlayerColor(pl.name) }; }
+            foreach (BoardPlayer pl in board) if (pl.bestLife > bestV) { bestV = pl.bestLife; best = new AwardRow { winner = pl.name, col = PlayerColor(pl.name) }; }
             if (best.winner != null) { best.title = "Legendary life - most kills without dying (all time)"; best.value = FmtN(bestV); rows.Add(best); }
             return rows;
         }
@@ -1470,10 +1470,10 @@ namespace CrewStats {
         /// A strictly higher value takes the lead and clears the tie flag, and an equal positive
         /// value sets it. Values 5, 7, 7 give the first 7 "(tie)", while 5, 5, 7 give the 7 no tie.
         /// </summary>
-        void Aw(List<AwardRow> rows, string title, Func<BP,float> f, string kind)
+        void Aw(List<AwardRow> rows, string title, Func<BoardPlayer,float> f, string kind)
         {
-            BP win = null; float w = 0f; bool tie = false;
-            foreach (BP p in board) { float v = f(p); if (v > w) { w = v; win = p; tie = false; } else if (v == w && v > 0f) tie = true; }
+            BoardPlayer win = null; float w = 0f; bool tie = false;
+            foreach (BoardPlayer p in board) { float v = f(p); if (v > w) { w = v; win = p; tie = false; } else if (v == w && v > 0f) tie = true; }
             if (win == null || w <= 0f) return;
             var r = new AwardRow { title = title, winner = win.name + (tie ? " (tie)" : ""), col = PlayerColor(win.name) };
             // A throwaway Def carries only the kind, so Fmt formats the winning value as count,
@@ -1486,7 +1486,7 @@ namespace CrewStats {
         List<Def> CreatureDefs()
         {
             var tot = new Dictionary<int, double>();
-            foreach (BP p in board) foreach (KeyValuePair<int, float[]> kv in p.v)
+            foreach (BoardPlayer p in board) foreach (KeyValuePair<int, float[]> kv in p.v)
                 if (Store.IsCreature(kv.Key) && kv.Value[period] > 0f) { double w; tot.TryGetValue(kv.Key, out w); tot[kv.Key] = w + kv.Value[period]; }
             var list = new List<KeyValuePair<int, double>>(tot); list.Sort((a, b) => b.Value.CompareTo(a.Value));
             var defs = new List<Def>();
@@ -1606,7 +1606,7 @@ namespace CrewStats {
             // column headers: player names
             if (awards == null && !isLog) {
                 for (int i = 0; i < board.Count; i++) {
-                    BP pl = board[i];
+                    BoardPlayer pl = board[i];
                     // Player columns start at 208 and are 96 wide. The name is 12 narrower when an
                     // online dot is drawn at the column's right edge.
                     AddText(panel, pl.name, 208f + i * 96f, -66, 96f - (pl.online ? 12f : 0f), 24f, 13, TextAnchor.MiddleRight, FontStyle.Bold, PlayerColor(pl.name));
@@ -1654,7 +1654,7 @@ namespace CrewStats {
                 AddText(panel, "Nemesis (what killed each player most)", 18f, y, w - 36f, 24f, 15, TextAnchor.MiddleLeft, FontStyle.Bold, Gold);
                 y -= 24f;
                 int nc = 0;
-                foreach (BP pl in board) if (pl.nemesisCount > 0 && nc < 5) {
+                foreach (BoardPlayer pl in board) if (pl.nemesisCount > 0 && nc < 5) {
                     nc++;
                     AddText(panel, pl.name, 18f, y, 160f, 24f, 13, TextAnchor.MiddleLeft, FontStyle.Bold, PlayerColor(pl.name));
                     AddText(panel, KillerName(pl.nemesis) + "  x" + pl.nemesisCount, 180f, y, w - 200f, 24f, 13, TextAnchor.MiddleLeft, FontStyle.Normal, Parchment);
@@ -1951,7 +1951,7 @@ namespace CrewStats {
         /// Render uses this count for the window height, so it must agree with the awards loop,
         /// which shows at most 5 nemesis lines.
         /// </summary>
-        int NemesisCount() { int n = 0; foreach (BP p in board) if (p.nemesisCount > 0) n++; return n; }
+        int NemesisCount() { int n = 0; foreach (BoardPlayer p in board) if (p.nemesisCount > 0) n++; return n; }
 
     }
 }
