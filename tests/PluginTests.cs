@@ -1,5 +1,5 @@
 /*
- * The plugin's server and client jobs, run through the stand-in host as the game joins them: the
+ * The plugin's server and client work, run through the stand-in host as the game joins them: the
  * plugin loaded, frames, the registered calls and the patched game methods.
  */
 using System;
@@ -11,7 +11,7 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
-public class JobTests
+public class PluginTests
 {
     static readonly int Jumps = (int)PlayerStatType.Jumps, Logs = (int)PlayerStatType.Logs;
 
