@@ -9,7 +9,7 @@ using UnityEngine.EventSystems;
 namespace CrewStats
 {
     // Lets the window be dragged around the canvas; a double click resets it.
-    internal class DragHandle : MonoBehaviour, IBeginDragHandler, IEventSystemHandler, IDragHandler, IEndDragHandler, IPointerClickHandler
+    internal class DragHandle : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerClickHandler
     {
         internal RectTransform target;
         internal Canvas canvas;

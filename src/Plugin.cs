@@ -13,12 +13,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace CrewStats {
@@ -386,7 +386,7 @@ namespace CrewStats {
                     // Types with open generic parameters cannot be prepared without concrete type
                     // arguments, so they are skipped.
                     if (type.ContainsGenericParameters) continue;
-                    foreach (System.Reflection.MethodInfo m in type.GetMethods(System.Reflection.BindingFlags.DeclaredOnly | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)) {
+                    foreach (MethodInfo m in type.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)) {
                         if (m.IsAbstract || m.ContainsGenericParameters) continue;
                         // A method that cannot be prepared is skipped on its own without stopping
                         // the loop.
@@ -1330,10 +1330,10 @@ namespace CrewStats {
             try {
                 if (!locTried || locInstance == null) {
                     locTried = true;
-                    System.Type t = AccessTools.TypeByName("Localization");
+                    Type t = AccessTools.TypeByName("Localization");
                     if (t != null) {
-                        System.Reflection.FieldInfo f = AccessTools.Field(t, "m_instance");
-                        System.Reflection.PropertyInfo p = AccessTools.Property(t, "instance");
+                        FieldInfo f = AccessTools.Field(t, "m_instance");
+                        PropertyInfo p = AccessTools.Property(t, "instance");
                         locInstance = p != null ? p.GetValue(null, null) : (f != null ? f.GetValue(null) : null);
                         locMethod = AccessTools.Method(t, "Localize", new Type[] { typeof(string) });
                     }
@@ -1350,7 +1350,7 @@ namespace CrewStats {
         // resource names fall back to their own statistic label if the game can not localize the token
         static string LabelOf(Def d) { string tok; if (resTokenById.TryGetValue(d.id, out tok)) { string lc = LocalizeOrNull(tok); if (lc != null) return lc; } return d.label; }
 
-        static System.Reflection.MethodInfo locMethod; static object locInstance; static bool locTried;
+        static MethodInfo locMethod; static object locInstance; static bool locTried;
         /// <summary>
         /// Without a translation, "$enemy_cave_bat" becomes "Cave bat". A token that reduces to
         /// nothing is returned unchanged.
