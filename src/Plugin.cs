@@ -950,8 +950,7 @@ namespace CrewStats {
         static void BuildCatalog() {
             // The catalog is static, so it is built only once even if Awake runs again.
             if (tabs.Count > 0) return;
-            Tab t;
-            t = Add("Combat");
+            Tab t = Add("Combat");
             D(t, "EnemyKills", "Enemies killed", "n");
             D(t, "EnemyKillsLastHits", "Killing blows", "n");
             D(t, "BossKills", "Bosses killed", "n");
@@ -1555,7 +1554,7 @@ namespace CrewStats {
             float minW = 14f;
             // This is the same width sum as the tab strip. With the ten tabs and their 75 name
             // characters it gives 14 + 10 × 28 + 75 × 9 = 969.
-            foreach (Tab t2 in tabs) minW += 22f + t2.name.Length * 9f + 6f;
+            foreach (Tab t in tabs) minW += 22f + t.name.Length * 9f + 6f;
             // The window is 190 for labels, plus 96 per player, plus 36. It is never narrower than
             // the tab strip plus 14, and at least 860 on the awards and log pages. Four players
             // need 610, so 983 from the strip wins.
